@@ -141,4 +141,31 @@ public class CommandTests
         Assert.Contains("Error connecting to server: ", output);
         Assert.Empty(doc.Objects.GetObjectList(ObjectType.Mesh));
     }
+
+    [Fact]
+    public void PullGlbMovesTheImportedMeshTurnedAndScaledToEvvezo()
+    {
+        AddMesh(Triangle);
+        Run("r3_push_control", "glb-1\n");
+
+        var (success, output) = Run("r3_pull_glb");
+
+        Assert.True(success);
+        Assert.Contains("Successfully imported GLB file", output);
+        // Turned -90 degrees about X, (x, y, z) goes to (x, z, -y), then scaled by 0.001.
+        AssertVertices(Triangle.Select(p => new Point3d(p.X, p.Z, -p.Y) * 0.001), EvvezoMesh());
+        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "temp_glb.glb")));
+    }
+
+    [Fact]
+    public void PullGlbOfASessionNeverPushedAddsNothing()
+    {
+        SharedContext.SessionId = "never-pushed";
+
+        var (success, output) = Run("r3_pull_glb");
+
+        Assert.True(success);
+        Assert.Contains("Error downloading GLB file: NotFound", output);
+        Assert.Empty(doc.Objects.GetObjectList(ObjectType.Mesh));
+    }
 }
