@@ -19,7 +19,7 @@ public static class Backend
     public static readonly ConcurrentDictionary<string, JArray> Sessions = new();
 
     /// <summary>Listens on the prefix, e.g. http://127.0.0.1:8000/, and answers each request in the background.</summary>
-    public static HttpListener Start(string prefix)
+    public static void Start(string prefix)
     {
         var listener = new HttpListener();
         listener.Prefixes.Add(prefix);
@@ -39,7 +39,6 @@ public static class Backend
                 }
             }
         });
-        return listener;
     }
 
     static void Answer(HttpListenerRequest request, HttpListenerResponse response)
