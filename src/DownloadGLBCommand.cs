@@ -104,7 +104,7 @@ namespace rhino_volumecontrol
                             {
                                 root3Layer = new Layer();
                                 root3Layer.Name = "evvezo";
-                                layers.Add(root3Layer);
+                                root3Layer.Index = layers.Add(root3Layer);
                             }
 
                             // Only meshes are transformed and moved; other imported object types
@@ -130,8 +130,8 @@ namespace rhino_volumecontrol
 
                                     // Set the imported object to the evvezo layer
                                     var attributes = rhinoObj.Attributes;
-                                    // A new layer only has a valid Index after layers.Add, which
-                                    // is why it is added before this loop runs.
+                                    // A new layer gets its Index from layers.Add, which is why it
+                                    // is added before this loop runs.
                                     attributes.LayerIndex = root3Layer.Index;
                                     doc.Objects.ModifyAttributes(rhinoObj, attributes, true);
                                     // Commits the geometry transform made above; ModifyAttributes

@@ -117,7 +117,7 @@ namespace rhino_volumecontrol
                             {
                                 root3Layer = new Layer();
                                 root3Layer.Name = "evvezo";
-                                layers.Add(root3Layer);
+                                root3Layer.Index = layers.Add(root3Layer);
                             }
 
                             // Add the mesh to the document with evvezo layer attribute

@@ -86,11 +86,11 @@ namespace Rhino.DocObjects.Tables
 
         public Layer FindName(string layerName) => List.FirstOrDefault(layer => layer.Name == layerName);
 
+        /// <summary>As Rhino does, adds a copy: the layer passed in stays outside the table, its Index unset.</summary>
         public int Add(Layer layer)
         {
-            layer.Index = List.Count;
-            List.Add(layer);
-            return layer.Index;
+            List.Add(new Layer { Name = layer.Name, Index = List.Count });
+            return List.Count - 1;
         }
     }
 
