@@ -168,16 +168,19 @@ namespace rhino_volumecontrol
                             {
                                 RhinoApp.WriteLine("GLB file not found at " + tempFilePath);
                             }
+                            return Result.Failure;
                         }
                     }
                     else
                     {
                         RhinoApp.WriteLine($"Error downloading GLB file: {response.StatusCode}");
+                        return Result.Failure;
                     }
                 }
                 catch (Exception ex)
                 {
                     RhinoApp.WriteLine("Error connecting to server: " + ex.Message);
+                    return Result.Failure;
                 }
             }
 

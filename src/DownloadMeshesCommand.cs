@@ -132,16 +132,19 @@ namespace rhino_volumecontrol
                         catch (Exception ex)
                         {
                             RhinoApp.WriteLine("Error deserializing mesh data: " + ex.Message);
+                            return Result.Failure;
                         }
                     }
                     else
                     {
                         RhinoApp.WriteLine($"Error downloading meshes: {response.StatusCode}");
+                        return Result.Failure;
                     }
                 }
                 catch (Exception ex)
                 {
                     RhinoApp.WriteLine("Error connecting to server: " + ex.Message);
+                    return Result.Failure;
                 }
             }
 

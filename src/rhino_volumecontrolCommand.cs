@@ -163,16 +163,16 @@ namespace rhino_volumecontrol
                     else
                     {
                         RhinoApp.WriteLine($"Error sending data to server: {response.StatusCode}");
+                        return Result.Failure;
                     }
                 }
                 catch (Exception ex)
                 {
                     RhinoApp.WriteLine("Error connecting to server: " + ex.Message);
+                    return Result.Failure;
                 }
             }
 
-            // Success is returned even when sending failed, because failures are only reported in
-            // the log.
             return Result.Success;
         }
     }

@@ -132,12 +132,12 @@ public class CommandTests
         SharedContext.SessionId = "never-pushed";
 
         var (success, output) = Run("r3_pull_imagination");
-        Assert.True(success);
+        Assert.False(success);
         Assert.Contains("Error downloading meshes: NotFound", output);
 
         System.Environment.SetEnvironmentVariable("RHINO_BACKEND_APP_URL", "http://127.0.0.1:1");
         (success, output) = Run("r3_pull_imagination");
-        Assert.True(success);
+        Assert.False(success);
         Assert.Contains("Error connecting to server: ", output);
         Assert.Empty(doc.Objects.GetObjectList(ObjectType.Mesh));
     }
@@ -164,7 +164,7 @@ public class CommandTests
 
         var (success, output) = Run("r3_pull_glb");
 
-        Assert.True(success);
+        Assert.False(success);
         Assert.Contains("Error downloading GLB file: NotFound", output);
         Assert.Empty(doc.Objects.GetObjectList(ObjectType.Mesh));
     }

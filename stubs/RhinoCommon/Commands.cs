@@ -3,7 +3,7 @@ using Rhino.Commands;
 
 namespace Rhino.Commands
 {
-    public enum Result { Success, Cancel }
+    public enum Result { Success, Cancel, Failure }
 
     public enum RunMode { Interactive }
 
