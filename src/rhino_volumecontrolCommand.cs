@@ -43,14 +43,14 @@ namespace rhino_volumecontrol
 
         /// <summary>
         /// Sends every mesh outside the evvezo layer to /process_mesh under the current session;
-        /// network or server errors are logged and the command still returns Success.
+        /// network or server errors are logged and the command returns Failure.
         /// </summary>
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             // Load environment variables
             DotNetEnv.Env.Load();
             // A null or empty value here still builds a relative request URL, which then fails
-            // inside the try block and is only logged.
+            // inside the try block, is logged, and fails the command.
             var apiUrl = Environment.GetEnvironmentVariable("RHINO_BACKEND_APP_URL");
 
             // Prompt for session ID if not already set
